@@ -1,0 +1,92 @@
+using MySql.Data.MySqlClient;
+using System.Data;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace BridaLin
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class DramaPartWidget : ContentPage
+    {
+        public ulong ID;
+        public short number;
+        public string dramaPartLink;
+        public string imageLink;
+        public string dramaName;
+        public int seen;
+        public int downloads;
+
+        public DramaPartWidget(DataRow filmsQuery)
+        {
+            InitializeComponent();
+
+            var s = filmsQuery.ItemArray;
+            // Unboxing needs exact column types and order: 0 ulong, 1 short, 2 to 4 string, 5 and
+            // 6 int. Any other type throws InvalidCastException.
+            ID = (ulong)s[0];
+            number = (short)s[1];
+            dramaPartLink = (string)s[2];
+            imageLink = (string)s[3];
+            dramaName = (string)s[4];
+            seen = (int)s[5];
+            downloads = (int)s[6];
+           
+            fill_UI_With_Datas();
+        }
+
+        public static DramaPartWidget[] getDramaPartWidgets(DataTable table)
+        {
+            var widgets = new DramaPartWidget[table.Rows.Count];
+
+            for (var a = 0; a < widgets.Length; a++)
+            {
+                widgets[a] = new DramaPartWidget(table.Rows[a]);
+            }
+
+            return widgets;
+        }
+
+        private void fill_UI_With_Datas()
+        {
+            dramaPartNumber.Text = dramaPartNumberLabel.Text = $"هەڵقەی {number}";
+            dramaNameLabel.Text = dramaName;
+            // Names over 22 characters keep their first 19 plus "...", so a 30-character name
+            // shows as 22 characters.
+            if (dramaName.Length > 22) dramaNameLabel.Text = $"{dramaName.Substring(0, 19)}...";
+            imageWidget.Source = imageWidget_1.Source = imageLink;
+            DownloadLabel.Text = downloads.ToString();
+            SeenLabel.Text = seen.ToString();
+        }
+
+        /// <summary>
+        /// Each call adds another set of handlers, so calling it twice makes one tap run its action
+        /// twice.
+        /// </summary>
+        public void Clicked(Page pageContext)
+        {
+            imageWidget_1.Clicked += (s, e) => {
+
+                pageContext.Navigation.PushModalAsync(new FilmPopupPage(this));
+            };
+
+            playButton.Clicked += (s,e) => {
+                pageContext.Navigation.PushModalAsync(new VideoPlayerPage(dramaPartLink,ID,true));
+            };
+
+            downloadButton.Clicked += async(s,e) => {
+               
+                App.showMessage("داگرتن ...",false);
+
+                var con = db.getConnection();
+                await db.TryConnect(con);
+                await db.AddDramaPartDownload(con, ID);
+                con.Close();
+
+                // This runs only after the download is recorded. pageContext must be a
+                // SearchTabPage or this cast throws. The array order is link, image, name, number.
+                MessagingCenter.Send((SearchTabPage)pageContext, "DownloadFilm", new string[] { dramaPartLink, imageLink,dramaName,number.ToString()});
+            };
+        }
+
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Plugin.Connectivity;
+
+namespace BridaLin
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class NewTabPage : ContentPage
+    {
+        /// <summary>
+        /// Number of the next page of ten films; it is increased on each fetch, so the initial load
+        /// and each scroll fetch move one page forward.
+        /// </summary>
+        int currentTenIndex = 0;
+
+        bool addingMoreItems = false;
+
+        public NewTabPage()
+        {
+            InitializeComponent();
+
+            if (CrossConnectivity.Current.IsConnected)
+                fetchFilmsIntoTheLayout();
+            else
+            {
+                var btn = new Button { Text = "دڵنیا بوونەوە" };
+                btn.Clicked += Btn_Clicked;
+                MainLayout.Content = new StackLayout
+                {
+                    Children =
+                    {
+                        new Label{ Text = "تکایە دڵنیا بەرەوە لە بوونی خەتی ئینتەرنێت!!" },
+                        btn
+                    },
+                    HorizontalOptions = LayoutOptions.Center,
+                    VerticalOptions = LayoutOptions.Center,
+                };
+            }
+        }
+
+        void Btn_Clicked(object sender, EventArgs e)
+        {
+            if (CrossConnectivity.Current.IsConnected)
+                fetchFilmsIntoTheLayout();
+        }
+
+        /// <summary>
+        /// async void: the exception thrown after the alert cannot be caught by callers, and the
+        /// loading indicator stays visible in that case.
+        /// </summary>
+        private async void fetchFilmsIntoTheLayout()
+        {
+            App.showLoading("چاوەڕوان بە");
+
+            var con = db.getConnection();
+            await db.TryConnect(con);
+            if (con.State is not System.Data.ConnectionState.Open)
+            {
+                await DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
+                throw new Exception();
+            }
+            StackLayout layout = new StackLayout();
+            var films = await db.getTenLatestDoblajFilms(con, currentTenIndex++);
+            con.Close();
+
+            MainPage.showFilms(films, layout, this);
+            App.hideLoading();
+            MainLayout.Content = layout;
+        }
+
+
+        private async void MainLayout_Scrolled(object sender, ScrolledEventArgs e)
+        {
+            // addingMoreItems stops the further Scrolled events that fire during the await from
+            // fetching the same page again.
+            if (addingMoreItems || MainPage.notReachedEnd(MainLayout)) return;
+
+            addingMoreItems = true;
+            var con = db.getConnection();
+            await db.TryConnect(con);
+            var films = await db.getTenLatestDoblajFilms(con, currentTenIndex++);
+
+            MainPage.showFilms(films, (StackLayout)MainLayout.Content, this);
+
+            addingMoreItems = false;
+            con.Close();
+        }
+    }
+}

@@ -1,0 +1,56 @@
+using System;
+using MySql.Data.MySqlClient;
+using Rg.Plugins.Popup.Extensions;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+namespace BridaLin
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class TopTabPage : ContentPage
+    {
+        int currentTenIndex = 0;
+        public TopTabPage()
+        {
+            InitializeComponent();
+            if(Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
+               fetchFilmsIntoTheLayout();
+            else
+            {
+                var btn = new Button { Text = "دڵنیا بوونەوە" };
+                btn.Clicked += Btn_Clicked;
+                MainLayout.Content = new StackLayout { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, Children = { new Label { Text = "تکایە دڵنیا بەرەوە لە بوونی خەتی ئینتەرنێت!!"}, btn } };
+            }
+        }
+
+        /// <summary>
+        /// Does nothing while still offline, so the user can tap again later.
+        /// </summary>
+        void Btn_Clicked(object sender, EventArgs e)
+        {
+            if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
+                fetchFilmsIntoTheLayout();
+        }
+
+        async void fetchFilmsIntoTheLayout()
+        {
+            App.showLoading("چاوەڕوان بە");
+            var con = db.getConnection();
+            await db.TryConnect(con);
+            // An unopened connection ends the load with an alert and an exception from this async
+            // void method, leaving the loading indicator visible.
+            if (con.State != System.Data.ConnectionState.Open)
+            {
+                await DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
+                throw new Exception();
+            }
+            var layout = new StackLayout();
+            // The index is incremented, but this page has no scroll handler, so only the first
+            // batch of dramas is ever shown.
+            var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
+            con.Close();
+            MainPage.showDramas(dramas, layout, this);
+            App.hideLoading();
+            MainLayout.Content = layout;
+        }
+    }
+}

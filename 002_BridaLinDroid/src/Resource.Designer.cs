@@ -1,0 +1,25 @@
+namespace BridaLin.Droid {
+    public partial class Resource {
+        
+        public partial class Style {
+            static Style() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Style() {
+            }
+        }
+        
+        public partial class Xml {
+            
+            public const int xamarin_essentials_fileprovider_file_paths = 2131230720;
+            
+            static Xml() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Xml() {
+            }
+        }
+    }
+}
