@@ -7,7 +7,6 @@ using MySql.Data.MySqlClient;
 using Plugin.Connectivity;
 using Plugin.DownloadManager;
 using Plugin.DownloadManager.Abstractions;
-using Rg.Plugins.Popup.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,6 +1,5 @@
 using System;
 using MySql.Data.MySqlClient;
-using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace BridaLin

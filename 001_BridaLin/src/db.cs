@@ -20,7 +20,7 @@ namespace BridaLin
             try {
                 // Constructing the connection does not open it. TryConnect opens it, and network
                 // errors surface there, not here.
-                MySqlConnection con = new MySqlConnection("Server=db.example;Port=3306;Database=films_db;Uid=app_user;Pwd=<password>;Connection Timeout=100;CharSet=utf8");
+                MySqlConnection con = new MySqlConnection(Environment.GetEnvironmentVariable("BRIDALIN_DB") ?? "Server=db.example;Port=3306;Database=films_db;Uid=app_user;Pwd=<password>;Connection Timeout=100;CharSet=utf8");
                 return con;
             }
             catch (Exception ex) {
