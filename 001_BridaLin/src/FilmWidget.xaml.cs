@@ -85,10 +85,10 @@ namespace BridaLin
 
             // Values from 1000 up are shown in thousands to one decimal, so 1250 becomes "1.3K".
             RateLabel.Text = rate < 1000 ? rate.ToString() :
-                Math.Round((double)rate / 1000, 1) + "K";
+                Math.Round((double)rate / 1000, 1, MidpointRounding.AwayFromZero) + "K";
 
             SeenLabel.Text = seen < 1000 ? seen.ToString() :
-                Math.Round((double)seen / 1000, 1) + "K";
+                Math.Round((double)seen / 1000, 1, MidpointRounding.AwayFromZero) + "K";
         }
 
         /// <summary>

@@ -37,10 +37,10 @@ namespace BridaLin
             // This relies on ToString giving the full type name, with one dot after the
             // single-segment namespace, so index 1 is the class name.
             string s = ((TabbedPage)Navigation.NavigationStack[0]).CurrentPage.ToString().Split('.')[1];
-            // Every tab other than subtitles and downloads, including dramas, searches the dubbed
-            // list.
+            // The dubbed tab searches the dubbed list, subtitles and dramas their own.
             SearchTabPage.ParentPages page = SearchTabPage.ParentPages.Doblaj;
             if (s == "SubtitlePage") page = SearchTabPage.ParentPages.Subtitle;
+            else if (s == "TopTabPage") page = SearchTabPage.ParentPages.Drama;
             else if (s == "DownloadTabPage") {
                 DisplayAlert("ئاگاداری", "تکایە لەسەر ئەو بەشە دوگمەی گەڕان دابگرە، کە دەتەوێت بگەڕێیت تیایدا", "باشە");
                 return;

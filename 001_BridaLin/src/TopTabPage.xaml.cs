@@ -8,6 +8,7 @@ namespace BridaLin
     public partial class TopTabPage : ContentPage
     {
         int currentTenIndex = 0;
+        bool addingMoreItems = false;
         public TopTabPage()
         {
             InitializeComponent();
@@ -43,13 +44,23 @@ namespace BridaLin
                 throw new Exception();
             }
             var layout = new StackLayout();
-            // The index is incremented, but this page has no scroll handler, so only the first
-            // batch of dramas is ever shown.
             var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
             con.Close();
             MainPage.showDramas(dramas, layout, this);
             App.hideLoading();
             MainLayout.Content = layout;
+        }
+        private async void MainLayout_Scrolled(object sender, ScrolledEventArgs e)
+        {
+            if (addingMoreItems || MainPage.notReachedEnd(MainLayout))
+                return;
+            addingMoreItems = true;
+            var con = db.getConnection();
+            await db.TryConnect(con);
+            var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
+            MainPage.showDramas(dramas, (StackLayout)MainLayout.Content, this);
+            addingMoreItems = false;
+            con.Close();
         }
     }
 }
