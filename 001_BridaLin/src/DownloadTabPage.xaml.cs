@@ -172,11 +172,10 @@ namespace BridaLin
         {
             string text = readPreferences();
             // Removing from idx - 1 also takes the '\n' in front of the record, so "\nA\nB" minus
-            // "B" becomes "\nA". The length removed is values.Length, so the final character of
-            // the record stays behind.
+            // "B" becomes "\nA".
             int idx = text.IndexOf(values);
             if (idx is 0) idx = 1;
-            Preferences.Set(DOWNLOADS, text.Remove(idx - 1, values.Length));
+            Preferences.Set(DOWNLOADS, text.Remove(idx - 1, values.Length + 1));
         }
 
         void DownloadFilm(string[] vals)
@@ -224,7 +223,6 @@ namespace BridaLin
                     if (int.TryParse(vals[3], out int index))
                         widget.dramaPartNumber = index;
 
-                    widget.playButton.Clicked += (s, e) => openFile(widget.filmLink);
                     widget.deleteButton.Clicked += (s, e) =>
                     {
                         if (widget.download.IsDownloading())
@@ -266,7 +264,6 @@ namespace BridaLin
             {
                 widget.Type_ = DownloadWidget.Types.Downloading;
                 widget.playButton.IsEnabled = false;
-                widget.playButton.Clicked += (s, e) => openFile(downloadingWidget().filmLink);
                 widget.deleteButton.Clicked += (s, e) =>
                 {
                     if (widget.download.IsDownloading())
@@ -329,18 +326,15 @@ namespace BridaLin
                             deleteWidget(dWidget);
 
                             DisplayAlert("ئاگاداری", "ببورە، هەڵەیەک ڕوویدا، لە زووترین کاتدا چارەسەری دەکەین.", "باشە");
+                            if (inQueueWidgets() is not null && inQueueWidgets().Count != 0)
+                               DownloadFilm(inQueueWidgets()[0]);
                             break;
-                        // A cancel starts the next queued film directly, without the record and
-                        // handlers that DownloadFilm(widget) would set up.
                         case DownloadFileStatus.CANCELED:
                             popPreferences();
                             deleteWidget(dWidget);
-                            // start the first item in queue and change its type
-                            if (inQueueWidgets() is null || inQueueWidgets().Count is 0)
-                                return;
-                            var nextWidget = inQueueWidgets()[0];
-                            nextWidget.Type_ = DownloadWidget.Types.Downloading;
-                            StartDownloadingFilm(nextWidget.filmLink);
+                            // start the first item in queue
+                            if (inQueueWidgets() is not null && inQueueWidgets().Count != 0)
+                               DownloadFilm(inQueueWidgets()[0]);
                             break;
                     }
             };

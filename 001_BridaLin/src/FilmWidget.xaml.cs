@@ -114,20 +114,13 @@ namespace BridaLin
                 await db.AddFilmDownload(con, ID);
                 con.Close();
 
-                var tabbedPage = (TabbedPage)pageContext.Navigation.NavigationStack[0];
-                // Takes the second dot-separated segment of the current tab's type name, so a type
-                // "BridaLin.NewTabPage" gives "NewTabPage"; the tabbed page must be the root
-                // of the navigation stack.
-                string currentPage = tabbedPage.CurrentPage.ToString().Split('.')[1];
-
-                // The casts require pageContext to be the same page type as the current tab, or
-                // the cast throws; any other tab sends nothing.
-                if (currentPage == "NewTabPage")
-                    MessagingCenter.Send((NewTabPage)pageContext, "DownloadFilm", new string[] { filmLink, imageLink, filmName, "" });
-                else if (currentPage == "SubtitlePage")
-                    MessagingCenter.Send((SubtitlePage)pageContext, "DownloadFilm", new string[] { filmLink, imageLink, filmName, "" });
-                else if (currentPage == "TopTabPage")
-                    MessagingCenter.Send((TopTabPage)pageContext, "DownloadFilm", new string[] { filmLink, imageLink, filmName, "" });
+                // Sent with the page's own type, which the downloads tab subscribes to.
+                if (pageContext is NewTabPage newTabPage)
+                    MessagingCenter.Send(newTabPage, "DownloadFilm", new string[] { filmLink, imageLink, filmName, "" });
+                else if (pageContext is SubtitlePage subtitlePage)
+                    MessagingCenter.Send(subtitlePage, "DownloadFilm", new string[] { filmLink, imageLink, filmName, "" });
+                else if (pageContext is SearchTabPage searchTabPage)
+                    MessagingCenter.Send(searchTabPage, "DownloadFilm", new string[] { filmLink, imageLink, filmName, "" });
             };
         }
     }

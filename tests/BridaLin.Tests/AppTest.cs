@@ -33,9 +33,6 @@ namespace BridaLin.Tests
 
         protected AppTest()
         {
-            // Pages of earlier tests still hear MessagingCenter until they are collected.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             if (Directory.Exists(home))
                 Directory.Delete(home, true);
             Directory.CreateDirectory(Host.Host.Documents);
@@ -52,13 +49,23 @@ namespace BridaLin.Tests
                 "insert into Subtitles(ID, Subtitle) values (1, 'Kurdish')");
         }
 
+        static App last;
         protected App App;
         protected TabbedPage Tabs => (TabbedPage)App.MainPage.Navigation.NavigationStack[0];
 
         /// <summary>Starts the app behind the host and waits until its loading ends.</summary>
         protected App Start()
         {
-            App = Host.Host.Start();
+            // A new start ends the app before it, as a new process would: its downloads tab hears
+            // no more downloads.
+            if (last?.MainPage.Navigation.NavigationStack[0] is TabbedPage tabs)
+            {
+                var downloads = tabs.Children.OfType<DownloadTabPage>().Single();
+                MessagingCenter.Unsubscribe<NewTabPage, string[]>(downloads, "DownloadFilm");
+                MessagingCenter.Unsubscribe<SubtitlePage, string[]>(downloads, "DownloadFilm");
+                MessagingCenter.Unsubscribe<SearchTabPage, string[]>(downloads, "DownloadFilm");
+            }
+            App = last = Host.Host.Start();
             WaitFor(() => Host.Host.Current.Loading == 0);
             return App;
         }

@@ -41,7 +41,10 @@ namespace BridaLin.Tests
             try
             {
                 if (path.StartsWith("/missing/"))
+                {
+                    Thread.Sleep(300);
                     context.Response.StatusCode = 404;
+                }
                 else
                 {
                     context.Response.ContentLength64 = Body.Length;
