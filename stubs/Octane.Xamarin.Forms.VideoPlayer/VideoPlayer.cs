@@ -12,7 +12,7 @@ using Octane.Xamarin.Forms.VideoPlayer.Events;
 
 namespace Octane.Xamarin.Forms.VideoPlayer.Constants
 {
-    public enum PlayerState { Idle, Prepared }
+    public enum PlayerState { Prepared }
 }
 
 namespace Octane.Xamarin.Forms.VideoPlayer.Events

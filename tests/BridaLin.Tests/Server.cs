@@ -42,7 +42,7 @@ namespace BridaLin.Tests
             {
                 if (path.StartsWith("/missing/"))
                 {
-                    Thread.Sleep(300);
+                    Thread.Sleep(1000);
                     context.Response.StatusCode = 404;
                 }
                 else
