@@ -70,6 +70,18 @@ namespace BridaLin.Tests
             return App;
         }
 
+        protected void TapToolbar(string item) =>
+            ((IMenuItemController)Tabs.ToolbarItems.Single(i => i.Name == item)).Activate();
+
+        /// <summary>Taps the drama's card on the dramas tab and waits for its episode list.</summary>
+        protected SearchTabPage Episodes(string drama)
+        {
+            var card = FindIn<Frame>(Tabs.Children.OfType<TopTabPage>().Single(), f => Texts(f).FirstOrDefault() == drama);
+            ((TapGestureRecognizer)card.Content.GestureRecognizers[0]).SendTapped(card.Content);
+            WaitFor(() => App.MainPage.Navigation.NavigationStack.Last() is SearchTabPage && Host.Host.Current.Loading == 0);
+            return (SearchTabPage)App.MainPage.Navigation.NavigationStack.Last();
+        }
+
         protected static void WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             var clock = Stopwatch.StartNew();

@@ -46,15 +46,6 @@ namespace BridaLin.Tests
             return FindIn<VideoPlayer>(App.MainPage.Navigation.ModalStack.Last()).Source.ToString();
         }
 
-        SearchTabPage Episodes(string drama)
-        {
-            var tab = Tabs.Children.OfType<TopTabPage>().Single();
-            var card = FindIn<Frame>(tab, f => Texts(f).FirstOrDefault() == drama);
-            ((TapGestureRecognizer)card.Content.GestureRecognizers[0]).SendTapped(card.Content);
-            WaitFor(() => App.MainPage.Navigation.NavigationStack.Last() is SearchTabPage && Host.Host.Current.Loading == 0);
-            return (SearchTabPage)App.MainPage.Navigation.NavigationStack.Last();
-        }
-
         [Fact]
         public void FilmsDownloadFromTheTabsAndSearchIntoTheDocumentsFolder()
         {
@@ -69,7 +60,7 @@ namespace BridaLin.Tests
             WaitFor(() => bar.Progress > 0 && bar.Progress < 1);
             Download(Tabs.Children.OfType<SubtitlePage>().Single(), "Subbed");
             Tabs.CurrentPage = Tabs.Children.OfType<NewTabPage>().Single();
-            ((IMenuItemController)Tabs.ToolbarItems.Single(i => i.Name == "MenuItemSearch")).Activate();
+            TapToolbar("MenuItemSearch");
             var search = (SearchTabPage)App.MainPage.Navigation.NavigationStack.Last();
             ((IEntryController)search.FindByName<Entry>("x1")).SendCompleted();
             WaitFor(() => Texts(search).Contains("Found"));

@@ -32,7 +32,7 @@ namespace BridaLin.Tests
         SearchTabPage Search(Page tab, string term)
         {
             Tabs.CurrentPage = tab;
-            var page = Open<SearchTabPage>(() => ((IMenuItemController)Tabs.ToolbarItems.Single(i => i.Name == "MenuItemSearch")).Activate());
+            var page = Open<SearchTabPage>(() => TapToolbar("MenuItemSearch"));
             page.FindByName<Entry>("x1").Text = term;
             ((IButtonController)page.FindByName<ImageButton>("btn")).SendClicked();
             WaitFor(() => page.FindByName<ScrollView>("FilmsLayout").Content != null && Host.Host.Current.Loading == 0);
@@ -96,7 +96,7 @@ namespace BridaLin.Tests
             ScrollToEnd(tab);
             var card = (Frame)List(tab).Children.Last();
             Assert.Equal("drama1", Texts(card)[0]);
-            var parts = Open<SearchTabPage>(() => ((TapGestureRecognizer)card.Content.GestureRecognizers[0]).SendTapped(card.Content));
+            var parts = Episodes("drama1");
             Assert.Equal("drama1", parts.Title);
             Assert.Equal(4, List(parts, "FilmsLayout").Children.Count);
             ScrollToEnd(parts, "FilmsLayout");
@@ -134,7 +134,7 @@ namespace BridaLin.Tests
             Assert.Equal("moon drama", Names(dramas, "FilmsLayout")[0]);
             App.MainPage.Navigation.PopAsync();
             Tabs.CurrentPage = Tabs.Children.OfType<DownloadTabPage>().Single();
-            ((IMenuItemController)Tabs.ToolbarItems.Single(i => i.Name == "MenuItemSearch")).Activate();
+            TapToolbar("MenuItemSearch");
             Assert.Single(App.MainPage.Navigation.NavigationStack);
             Assert.Contains(Shown(), s => s.StartsWith("[alert] ئاگاداری"));
         }
@@ -145,7 +145,7 @@ namespace BridaLin.Tests
             Film("moon", true, 1);
             Start();
             CrossConnectivity.Current.IsConnected = false;
-            var page = Open<SearchTabPage>(() => ((IMenuItemController)Tabs.ToolbarItems.Single(i => i.Name == "MenuItemSearch")).Activate());
+            var page = Open<SearchTabPage>(() => TapToolbar("MenuItemSearch"));
             ((IEntryController)page.FindByName<Entry>("x1")).SendCompleted();
             Assert.Contains(Shown(), s => s.StartsWith("[toast]"));
             Assert.Null(page.FindByName<ScrollView>("FilmsLayout").Content);

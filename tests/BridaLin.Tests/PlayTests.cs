@@ -33,10 +33,7 @@ namespace BridaLin.Tests
         {
             Part(Drama("Winter", 1), number, server.Url + file);
             Start();
-            var card = (Frame)FindIn<Frame>(Tabs.Children.OfType<TopTabPage>().Single(), f => f.GestureRecognizers.Count + f.Content.GestureRecognizers.Count > 0);
-            ((TapGestureRecognizer)card.Content.GestureRecognizers[0]).SendTapped(card.Content);
-            WaitFor(() => Host.Host.Current.Loading == 0 && App.MainPage.Navigation.NavigationStack.Last() is SearchTabPage);
-            return (SearchTabPage)App.MainPage.Navigation.NavigationStack.Last();
+            return Episodes("Winter");
         }
 
         [Fact]

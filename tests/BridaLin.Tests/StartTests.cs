@@ -12,9 +12,6 @@ namespace BridaLin.Tests
 {
     public class StartTests : AppTest
     {
-        void Tap(string toolbarItem) =>
-            ((IMenuItemController)Tabs.ToolbarItems.Single(i => i.Name == toolbarItem)).Activate();
-
         [Fact]
         public void StartsOnTheDubbedTabAndAsksForStorage()
         {
@@ -54,7 +51,7 @@ namespace BridaLin.Tests
         public void SettingsChoiceOpensThatTabAtTheNextStart()
         {
             Start();
-            Tap("MenuItemSettings");
+            TapToolbar("MenuItemSettings");
             var settings = Assert.IsType<SettingsPage>(App.MainPage.Navigation.NavigationStack.Last());
             settings.FindByName<Picker>("defaultTypePicker").SelectedIndex = 2;
             Assert.Equal(2, Preferences.Get(SettingsPage.DEFAULT_TYPE, 0));
@@ -66,7 +63,7 @@ namespace BridaLin.Tests
         public void AboutShowsTheAboutAlert()
         {
             Start();
-            Tap("MenuItemInfo");
+            TapToolbar("MenuItemInfo");
             Assert.Contains(Shown(), s => s.StartsWith("[alert] دەربارەی"));
         }
     }
