@@ -7,10 +7,9 @@ using Plugin.DownloadManager.Abstractions;
 namespace BridaLin {
     public class Download {
         public IDownloadFile File;
-        public Download() {
-            // Each Download instance adds another handler to the shared manager, and nothing
-            // removes it. Every new instance therefore adds one more log line per collection
-            // change.
+        static Download() {
+            // The handler is added to the shared manager once, so each collection change logs one
+            // line.
             CrossDownloadManager.Current.CollectionChanged += (sender, e) =>
                 Debug.WriteLine($"[DownloadManager] {e.Action} -> New items: {e.NewItems?.Count ?? 0} at {e.NewStartingIndex} || Old items: {e.OldItems?.Count ?? 0} at {e.OldStartingIndex}");
         }

@@ -1,3 +1,4 @@
+using System;
 using MySql.Data.MySqlClient;
 using System.Data;
 using Xamarin.Forms;
@@ -78,9 +79,21 @@ namespace BridaLin
                 App.showMessage("داگرتن ...",false);
 
                 var con = db.getConnection();
-                await db.TryConnect(con);
-                await db.AddDramaPartDownload(con, ID);
-                con.Close();
+                try
+                {
+                    await db.TryConnect(con);
+                    await db.AddDramaPartDownload(con, ID);
+                }
+                catch (Exception ex)
+                {
+                    db._Err(ex);
+                    await pageContext.DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
+                    return;
+                }
+                finally
+                {
+                    con.Close();
+                }
 
                 // This runs only after the download is recorded. pageContext must be a
                 // SearchTabPage or this cast throws. The array order is link, image, name, number.

@@ -109,10 +109,22 @@ namespace BridaLin
                 // Register download at Internet
                 var con = db.getConnection();
                 // The download is recorded on the server before the tab is asked to fetch the
-                // file, and a failure here stops the request.
-                await db.TryConnect(con);
-                await db.AddFilmDownload(con, ID);
-                con.Close();
+                // file, and a failure here stops the request with an alert.
+                try
+                {
+                    await db.TryConnect(con);
+                    await db.AddFilmDownload(con, ID);
+                }
+                catch (Exception ex)
+                {
+                    db._Err(ex);
+                    await pageContext.DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
+                    return;
+                }
+                finally
+                {
+                    con.Close();
+                }
 
                 // Sent with the page's own type, which the downloads tab subscribes to.
                 if (pageContext is NewTabPage newTabPage)

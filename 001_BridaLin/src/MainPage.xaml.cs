@@ -49,6 +49,8 @@ namespace BridaLin
         }
 
         public static void showFilms(FilmWidget[] films, StackLayout layout, ContentPage ctx) {
+            // A failed query gives null, which shows nothing.
+            if (films == null) return;
             List<Grid> rows = new List<Grid>();
             for (int i=0;i<films.Length;i++){
                 films[i].Clicked(ctx);
@@ -71,6 +73,7 @@ namespace BridaLin
         }
 
         public static void showDramaParts(DramaPartWidget[] dramaParts, StackLayout layout, ContentPage ctx) {
+            if (dramaParts == null) return;
             List<Grid> rows = new List<Grid>();
             for (int i = 0; i < dramaParts.Length; i++) {
                 dramaParts[i].Clicked(ctx);
@@ -91,6 +94,7 @@ namespace BridaLin
         }
 
         public static void showDramas(DramaWidget[] dramas, StackLayout layout, ContentPage ctx) {
+            if (dramas == null) return;
             foreach(DramaWidget drama in dramas) {
                 drama.Clicked(ctx);
                 drama.ViewLayout.Margin = new Thickness(2);

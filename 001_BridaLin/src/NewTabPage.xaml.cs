@@ -10,7 +10,8 @@ namespace BridaLin
     {
         /// <summary>
         /// Number of the next page of ten films; it is increased on each fetch, so the initial load
-        /// and each scroll fetch move one page forward.
+        /// and each scroll fetch move one page forward; a failed scroll fetch moves it back, so the
+        /// next scroll asks for that page again.
         /// </summary>
         int currentTenIndex = 0;
 
@@ -46,8 +47,7 @@ namespace BridaLin
         }
 
         /// <summary>
-        /// async void: the exception thrown after the alert cannot be caught by callers, and the
-        /// loading indicator stays visible in that case.
+        /// An unopened connection ends the load after the alert, with the loading indicator hidden.
         /// </summary>
         private async void fetchFilmsIntoTheLayout()
         {
@@ -58,7 +58,8 @@ namespace BridaLin
             if (con.State is not System.Data.ConnectionState.Open)
             {
                 await DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
-                throw new Exception();
+                App.hideLoading();
+                return;
             }
             StackLayout layout = new StackLayout();
             var films = await db.getTenLatestDoblajFilms(con, currentTenIndex++);
@@ -80,6 +81,7 @@ namespace BridaLin
             var con = db.getConnection();
             await db.TryConnect(con);
             var films = await db.getTenLatestDoblajFilms(con, currentTenIndex++);
+            if (films == null) currentTenIndex--;
 
             MainPage.showFilms(films, (StackLayout)MainLayout.Content, this);
 

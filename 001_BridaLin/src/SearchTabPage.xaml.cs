@@ -19,6 +19,7 @@ namespace BridaLin
         public enum ParentPages { Doblaj, Subtitle, Drama }
         bool isDramaParts = false;
         ulong dramaPartsID;
+        string searchText;
         /// <summary>
         /// Set while a scroll load is running, so repeated Scrolled events cannot start a second
         /// load for the same page.
@@ -74,6 +75,7 @@ namespace BridaLin
             // A new search starts again from the first ten, and the result layout is replaced
             // below rather than appended to.
             currentTenIndex = 0;
+            searchText = text;
             App.showLoading("چاوەڕوان بە");
 
             var con = db.getConnection();
@@ -81,8 +83,8 @@ namespace BridaLin
             if (con.State != ConnectionState.Open)
             {
                 await this.DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
-                // Stops here without hiding the loading indicator shown above.
-                throw new Exception();
+                App.hideLoading();
+                return;
             }
 
             var layout = new StackLayout();
@@ -119,7 +121,8 @@ namespace BridaLin
             if (con.State != ConnectionState.Open)
             {
                 await this.DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
-                throw new Exception();
+                App.hideLoading();
+                return;
             }
 
             var layout = new StackLayout();
@@ -148,23 +151,27 @@ namespace BridaLin
             if (isDramaParts)
             {
                 DramaPartWidget[] dramaParts = await db.getTenDramaParts(con, ++currentTenIndex, dramaPartsID);
+                if (dramaParts == null) currentTenIndex--;
                 MainPage.showDramaParts(dramaParts, (StackLayout)FilmsLayout.Content, this);
             }
             else if (ParentPage == ParentPages.Doblaj)
             {
-                // Uses the current text in x1, so editing the entry without searching again
-                // changes the query for later pages.
-                FilmWidget[] films = await db.getTenSearchingDoblajFilms(con, ++currentTenIndex, x1.Text);
+                // Uses the text of the last search, so editing the entry without searching again
+                // does not change the query for later pages.
+                FilmWidget[] films = await db.getTenSearchingDoblajFilms(con, ++currentTenIndex, searchText);
+                if (films == null) currentTenIndex--;
                 MainPage.showFilms(films, (StackLayout)FilmsLayout.Content, this);
             }
             else if (ParentPage == ParentPages.Subtitle)
             {
-                FilmWidget[] films = await db.getTenSearchingSubtitledFilms(con, ++currentTenIndex, x1.Text);
+                FilmWidget[] films = await db.getTenSearchingSubtitledFilms(con, ++currentTenIndex, searchText);
+                if (films == null) currentTenIndex--;
                 MainPage.showFilms(films, (StackLayout)FilmsLayout.Content, this);
             }
             else
             {
-                DramaWidget[] dramas = await db.getTenSearchingDramas(con, ++currentTenIndex, x1.Text);
+                DramaWidget[] dramas = await db.getTenSearchingDramas(con, ++currentTenIndex, searchText);
+                if (dramas == null) currentTenIndex--;
                 MainPage.showDramas(dramas, (StackLayout)FilmsLayout.Content, this);
             }
             // Cleared only after the results are added; an exception above leaves it set and stops

@@ -42,9 +42,9 @@ namespace BridaLin
             if (con.State != System.Data.ConnectionState.Open)
             {
                 await DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
-                // Throwing from an async void method ends the load here, leaving the loading
-                // indicator shown and no list built.
-                throw new Exception();
+                // The load ends here, with the loading indicator hidden and no list built.
+                App.hideLoading();
+                return;
             }
             var layout = new StackLayout();
             // The page index is advanced before the query completes, so the next scroll load asks
@@ -65,6 +65,7 @@ namespace BridaLin
             var con = db.getConnection();
             await db.TryConnect(con);
             var films = await db.getTenLatestSubtitledFilms(con, currentTenIndex++);
+            if (films == null) currentTenIndex--;
             // Assumes the content is the StackLayout set by the first load; if the offline message
             // is shown, this cast still succeeds but the films are added to that message layout.
             MainPage.showFilms(films, (StackLayout)MainLayout.Content, this);

@@ -36,12 +36,12 @@ namespace BridaLin
             App.showLoading("چاوەڕوان بە");
             var con = db.getConnection();
             await db.TryConnect(con);
-            // An unopened connection ends the load with an alert and an exception from this async
-            // void method, leaving the loading indicator visible.
+            // An unopened connection ends the load with an alert, hiding the loading indicator.
             if (con.State != System.Data.ConnectionState.Open)
             {
                 await DisplayAlert("ئاگاداری", "ببورە هەڵەیەک ڕوویدا لە، زووترین کاتدا چارەسەر دەکرێت.", "باشە");
-                throw new Exception();
+                App.hideLoading();
+                return;
             }
             var layout = new StackLayout();
             var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
@@ -58,6 +58,7 @@ namespace BridaLin
             var con = db.getConnection();
             await db.TryConnect(con);
             var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
+            if (dramas == null) currentTenIndex--;
             MainPage.showDramas(dramas, (StackLayout)MainLayout.Content, this);
             addingMoreItems = false;
             con.Close();

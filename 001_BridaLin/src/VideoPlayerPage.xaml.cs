@@ -22,12 +22,18 @@ namespace BridaLin
             // failure here is not reported to the user.
             Task.Run(async () => {
                 var con = db.getConnection();
-                await db.TryConnect(con);
-                if (isDramaPart)
-                    await db.AddDramaPartSeen(con, ID);
-                else
-                    await db.AddFilmSeen(con, ID);
-                con.Close();
+                try
+                {
+                    await db.TryConnect(con);
+                    if (isDramaPart)
+                        await db.AddDramaPartSeen(con, ID);
+                    else
+                        await db.AddFilmSeen(con, ID);
+                }
+                finally
+                {
+                    con.Close();
+                }
             });
             InitializeOtherProperties(VideoSource.FromUri(source));
         }

@@ -82,6 +82,15 @@ namespace BridaLin.Tests
             return (SearchTabPage)App.MainPage.Navigation.NavigationStack.Last();
         }
 
+        /// <summary>Runs act while the database server cannot be reached.</summary>
+        protected static void Unreachable(Action act)
+        {
+            string reachable = Environment.GetEnvironmentVariable("BRIDALIN_DB");
+            Environment.SetEnvironmentVariable("BRIDALIN_DB", new MySqlConnectionStringBuilder(reachable) { Port = 1 }.ConnectionString);
+            try { act(); }
+            finally { Environment.SetEnvironmentVariable("BRIDALIN_DB", reachable); }
+        }
+
         protected static void WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             var clock = Stopwatch.StartNew();

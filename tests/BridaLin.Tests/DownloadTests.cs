@@ -22,7 +22,7 @@ namespace BridaLin.Tests
         static string Records => Preferences.Get("downloadedFiles", "");
         static string FileOf(string name) => Path.Combine(Host.Host.Documents, name);
 
-        int Handled => Cards.Length + Shown().Count(s => s.StartsWith("[toast] ببورە"));
+        int Handled => Cards.Length + Shown().Count(s => s.StartsWith("[toast] ببورە") || s.StartsWith("[alert]"));
 
         /// <summary>Downloads from the popup of the list card whose first text starts with name.</summary>
         void Download(Page list, string name)
@@ -83,6 +83,17 @@ namespace BridaLin.Tests
             Assert.Equal("هەڵقەی 3", Texts(Card("Winter"))[1]);
             Assert.Equal(1, Sql("select Download from DramaParts"));
             Assert.True(File.Exists(FileOf("winter3.mp4")));
+        }
+
+        [Fact]
+        public void ADownloadThatCannotBeRecordedAlertsAndSendsNothing()
+        {
+            Film("Film", true, 1, server.Url + "film.mp4");
+            Start();
+            Unreachable(() => Download(Tabs.Children.OfType<NewTabPage>().Single(), "Film"));
+            Assert.Contains(Shown(), s => s.StartsWith("[alert] ئاگاداری"));
+            Assert.Empty(Cards);
+            Assert.Equal(0, Sql("select Rate from Films"));
         }
 
         [Fact]

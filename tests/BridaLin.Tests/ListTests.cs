@@ -70,6 +70,31 @@ namespace BridaLin.Tests
         }
 
         [Fact]
+        public void AnUnreachableDatabaseAlertsAndTheAppGoesOn()
+        {
+            for (int day = 1; day <= 9; day++)
+                Film("dub" + day, true, day);
+            Drama("drama", 1);
+            Start();
+            var tab = Tabs.Children.OfType<NewTabPage>().Single();
+            Unreachable(() =>
+            {
+                var view = tab.FindByName<ScrollView>("MainLayout");
+                ((IScrollViewController)view).SetScrolledPosition(0, view.ScrollY + 1000);
+                var search = Open<SearchTabPage>(() => TapToolbar("MenuItemSearch"));
+                ((IButtonController)search.FindByName<ImageButton>("btn")).SendClicked();
+                WaitFor(() => Host.Host.Current.Loading == 0);
+                App.MainPage.Navigation.PopAsync();
+                Episodes("drama");
+            });
+            Assert.Equal(2, Shown().Count(s => s.StartsWith("[alert]")));
+            ScrollToEnd(tab);
+            Assert.Equal(new[] { "dub1" }, Texts(List(tab).Children.Last()));
+            Unreachable(() => Start());
+            Assert.Equal(5, Shown().Count(s => s.StartsWith("[alert]")));
+        }
+
+        [Fact]
         public void SubtitledTabPagesByEightWithoutRepeats()
         {
             for (int day = 1; day <= 17; day++)
