@@ -25,14 +25,14 @@ namespace BridaLin
                 fetchFilmsIntoTheLayout();
             else
             {
-                var btn = new Button { Text = "دڵنیا بوونەوە" };
-                btn.Clicked += Btn_Clicked;
+                var retryButton = new Button { Text = "دڵنیا بوونەوە" };
+                retryButton.Clicked += RetryButton_Clicked;
                 MainLayout.Content = new StackLayout
                 {
                     Children =
                     {
                         new Label{ Text = "تکایە دڵنیا بەرەوە لە بوونی خەتی ئینتەرنێت!!" },
-                        btn
+                        retryButton
                     },
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.Center,
@@ -40,7 +40,7 @@ namespace BridaLin
             }
         }
 
-        void Btn_Clicked(object sender, EventArgs e)
+        void RetryButton_Clicked(object sender, EventArgs e)
         {
             if (CrossConnectivity.Current.IsConnected)
                 fetchFilmsIntoTheLayout();

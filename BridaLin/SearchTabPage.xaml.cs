@@ -37,14 +37,14 @@ namespace BridaLin
                 this.Title = "گەڕان لە دراماکان";
 
 
-            btn.Clicked += (s, e) =>
+            searchButton.Clicked += (s, e) =>
             {
-                Search(x1.Text);
+                Search(searchEntry.Text);
             };
 
-            x1.Completed += (s, e) =>
+            searchEntry.Completed += (s, e) =>
             {
-                Search(x1.Text);
+                Search(searchEntry.Text);
             };
         }
 

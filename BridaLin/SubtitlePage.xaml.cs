@@ -18,13 +18,13 @@ namespace BridaLin
                 fetchFilmsIntoTheLayout();
             else
             {
-                var btn = new Button { Text = "دڵنیا بوونەوە" };
-                btn.Clicked += Btn_Clicked;
-                MainLayout.Content = new StackLayout { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, Children = { new Label { Text = "تکایە دڵنیا بەرەوە لە بوونی خەتی ئینتەرنێت!!" }, btn } };
+                var retryButton = new Button { Text = "دڵنیا بوونەوە" };
+                retryButton.Clicked += RetryButton_Clicked;
+                MainLayout.Content = new StackLayout { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, Children = { new Label { Text = "تکایە دڵنیا بەرەوە لە بوونی خەتی ئینتەرنێت!!" }, retryButton } };
             }
         }
 
-        void Btn_Clicked(object sender, EventArgs e)
+        void RetryButton_Clicked(object sender, EventArgs e)
         {
             if (Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
                 fetchFilmsIntoTheLayout();

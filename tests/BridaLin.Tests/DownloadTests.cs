@@ -62,7 +62,7 @@ namespace BridaLin.Tests
             Tabs.CurrentPage = Tabs.Children.OfType<NewTabPage>().Single();
             TapToolbar("MenuItemSearch");
             var search = (SearchTabPage)App.MainPage.Navigation.NavigationStack.Last();
-            ((IEntryController)search.FindByName<Entry>("x1")).SendCompleted();
+            ((IEntryController)search.FindByName<Entry>("searchEntry")).SendCompleted();
             WaitFor(() => Texts(search).Contains("Found"));
             Download(search, "Found");
             foreach (string name in new[] { "Dubbed", "Subbed", "Found" })

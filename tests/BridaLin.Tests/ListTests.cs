@@ -33,8 +33,8 @@ namespace BridaLin.Tests
         {
             Tabs.CurrentPage = tab;
             var page = Open<SearchTabPage>(() => TapToolbar("MenuItemSearch"));
-            page.FindByName<Entry>("x1").Text = term;
-            ((IButtonController)page.FindByName<ImageButton>("btn")).SendClicked();
+            page.FindByName<Entry>("searchEntry").Text = term;
+            ((IButtonController)page.FindByName<ImageButton>("searchButton")).SendClicked();
             WaitFor(() => page.FindByName<ScrollView>("FilmsLayout").Content != null && Host.Host.Current.Loading == 0);
             return page;
         }
@@ -82,7 +82,7 @@ namespace BridaLin.Tests
                 var view = tab.FindByName<ScrollView>("MainLayout");
                 ((IScrollViewController)view).SetScrolledPosition(0, view.ScrollY + 1000);
                 var search = Open<SearchTabPage>(() => TapToolbar("MenuItemSearch"));
-                ((IButtonController)search.FindByName<ImageButton>("btn")).SendClicked();
+                ((IButtonController)search.FindByName<ImageButton>("searchButton")).SendClicked();
                 WaitFor(() => Host.Host.Current.Loading == 0);
                 App.MainPage.Navigation.PopAsync();
                 Episodes("drama");
@@ -141,8 +141,8 @@ namespace BridaLin.Tests
             Assert.Equal(Enumerable.Range(0, 8).Select(i => new string('x', i) + "star"), Names(page, "FilmsLayout"));
             ScrollToEnd(page, "FilmsLayout");
             Assert.Equal("xxxxxxxxstar", Names(page, "FilmsLayout").Last());
-            page.FindByName<Entry>("x1").Text = "xxxxxxxxs";
-            ((IEntryController)page.FindByName<Entry>("x1")).SendCompleted();
+            page.FindByName<Entry>("searchEntry").Text = "xxxxxxxxs";
+            ((IEntryController)page.FindByName<Entry>("searchEntry")).SendCompleted();
             WaitFor(() => Names(page, "FilmsLayout").SequenceEqual(new[] { "xxxxxxxxstar" }));
         }
 
@@ -171,7 +171,7 @@ namespace BridaLin.Tests
             Start();
             CrossConnectivity.Current.IsConnected = false;
             var page = Open<SearchTabPage>(() => TapToolbar("MenuItemSearch"));
-            ((IEntryController)page.FindByName<Entry>("x1")).SendCompleted();
+            ((IEntryController)page.FindByName<Entry>("searchEntry")).SendCompleted();
             Assert.Contains(Shown(), s => s.StartsWith("[toast]"));
             Assert.Null(page.FindByName<ScrollView>("FilmsLayout").Content);
         }
