@@ -34,13 +34,13 @@ namespace BridaLin
         private DownloadWidget downloadingWidget()
         {
             return widgets.Find((DownloadWidget e)
-                => e.Type_ is DownloadWidget.Types.Downloading);
+                => e.Type is DownloadWidget.Types.Downloading);
         }
 
         private List<DownloadWidget> inQueueWidgets()
         {
             return widgets.FindAll((DownloadWidget e)
-                => e.Type_ is DownloadWidget.Types.InQueue);
+                => e.Type is DownloadWidget.Types.InQueue);
         }
         private void addWidget(DownloadWidget widget)
         {
@@ -256,13 +256,13 @@ namespace BridaLin
             {
                 // There are downloads running, so you need to append this at the end of the downloads to be downloaded at the end of chain
 
-                widget.Type_ = DownloadWidget.Types.InQueue;
+                widget.Type = DownloadWidget.Types.InQueue;
                 widget.playButton.IsEnabled = false;
                 widget.deleteButton.Clicked += (s, e) => deleteWidget(widget);
             }
             else
             {
-                widget.Type_ = DownloadWidget.Types.Downloading;
+                widget.Type = DownloadWidget.Types.Downloading;
                 widget.playButton.IsEnabled = false;
                 widget.deleteButton.Clicked += (s, e) =>
                 {
@@ -315,7 +315,7 @@ namespace BridaLin
                             };
                             // Must change to Downloaded before the queue is read, or
                             // downloadingWidget would still find this finished widget.
-                            dWidget.Type_ = DownloadWidget.Types.Downloaded;
+                            dWidget.Type = DownloadWidget.Types.Downloaded;
                             // start the first item in queue
                             if (inQueueWidgets() is not null && inQueueWidgets().Count != 0)
                                DownloadFilm(inQueueWidgets()[0]);

@@ -72,7 +72,7 @@ namespace BridaLin
         /// <summary>
         /// State of this widget (Types)
         /// </summary>
-        public Types Type_
+        public Types Type
         {
             get => currentType;
             set
@@ -120,17 +120,17 @@ namespace BridaLin
             // Zero means no part number. The label text is saved after a newline inside the
             // encoded name.
             if(dramaPartNumber != 0)
-                return filmLink + ";" + imgLink + ";" + convertToHex(name + "\n" + dramaPartNumberLabel.Text);
-            return filmLink + ";" + imgLink + ";" + convertToHex(name);
+                return filmLink + ";" + imgLink + ";" + convertToBytes(name + "\n" + dramaPartNumberLabel.Text);
+            return filmLink + ";" + imgLink + ";" + convertToBytes(name);
         }
 
         /// <summary>
         /// Initialize component
         /// </summary>
-        /// <param name="Type_">Widget type</param>
+        /// <param name="type">Widget type</param>
         /// <param name="ID">Property to view in the task list</param>
         /// <param name="values">Values</param>
-        public DownloadWidget(Types Type_, int ID, string values)
+        public DownloadWidget(Types type, int ID, string values)
         {
             InitializeComponent();
 
@@ -141,12 +141,12 @@ namespace BridaLin
             this.ID.Text = ID.ToString();
             // Set through the property so the state and progress labels match the type from the
             // start.
-            this.Type_ = Type_;
+            this.Type = type;
             filmLink = information[0];
             imgLink = information[1];
             // When a part number was saved, the decoded name keeps the part label text after a
             // newline, and dramaPartNumber is not restored.
-            name = convertFromHex(information[2]);
+            name = convertFromBytes(information[2]);
 
             imageWidget.Source = imgLink;
             nameLabel.Text = name;
@@ -155,15 +155,15 @@ namespace BridaLin
         /// <summary>
         /// Initialize component
         /// </summary>
-        /// <param name="Type_">Widget type</param>
+        /// <param name="type">Widget type</param>
         /// <param name="ID">Property to view in the task list</param>
         /// <param name="values">Values</param>
-        public DownloadWidget(Types Type_, int ID, string[] values)
+        public DownloadWidget(Types type, int ID, string[] values)
         {
             InitializeComponent();
 
             this.ID.Text = ID.ToString();
-            this.Type_ = Type_;
+            this.Type = type;
             filmLink = values[0];
             imgLink = values[1];
             // The name is used as given, without decoding.
@@ -179,23 +179,23 @@ namespace BridaLin
         /// </summary>
         /// <param name="text">to encode</param>
         /// <returns>comma separated UTF-8 byte values</returns>
-        private string convertToHex(string text)
+        private string convertToBytes(string text)
         {
             try
             {
-                string hexConcat = "";
+                string bytesText = "";
                 // The bytes are written in decimal and joined by commas, so a ';' in the name
                 // cannot clash with the separators ToString uses.
                 var bytes = Encoding.UTF8.GetBytes(text);
 
-                foreach (var bytss in bytes)
+                foreach (var b in bytes)
                 {
-                    hexConcat += bytss.ToString() + ",";
+                    bytesText += b.ToString() + ",";
                 }
                 // Drops the trailing comma, so "Aé" gives bytes 65,195,169 and returns
                 // "65,195,169". Empty text leaves nothing to trim, so the call fails and lands in
                 // the catch, which returns "".
-                return hexConcat.Remove(hexConcat.Length - 1);
+                return bytesText.Remove(bytesText.Length - 1);
             }
             catch
             {
@@ -209,16 +209,16 @@ namespace BridaLin
         /// </summary>
         /// <param name="bytesString"></param>
         /// <returns>text</returns>
-        private string convertFromHex(string bytesString)
+        private string convertFromBytes(string bytesString)
         {
             try
             {
                 var bytes = new List<byte>();
-                foreach (var bytess in bytesString.Split(','))
+                foreach (var field in bytesString.Split(','))
                 {
                     // Each field must parse as 0 to 255. An empty field or any other text fails,
                     // shows the alert and returns "" for the whole name.
-                    bytes.Add(byte.Parse(bytess));
+                    bytes.Add(byte.Parse(field));
                 }
                 return new string(Encoding.UTF8.GetChars(bytes.ToArray()));
             }
