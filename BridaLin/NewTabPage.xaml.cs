@@ -9,11 +9,11 @@ namespace BridaLin
     public partial class NewTabPage : ContentPage
     {
         /// <summary>
-        /// Number of the next page of ten films; it is increased on each fetch, so the initial load
+        /// Number of the next page of films; it is increased on each fetch, so the initial load
         /// and each scroll fetch move one page forward; a failed scroll fetch moves it back, so the
         /// next scroll asks for that page again.
         /// </summary>
-        int currentTenIndex = 0;
+        int currentPageIndex = 0;
 
         bool addingMoreItems = false;
 
@@ -62,7 +62,7 @@ namespace BridaLin
                 return;
             }
             StackLayout layout = new StackLayout();
-            var films = await db.getTenLatestDoblajFilms(con, currentTenIndex++);
+            var films = await db.getLatestDoblajFilms(con, currentPageIndex++);
             con.Close();
 
             MainPage.showFilms(films, layout, this);
@@ -80,8 +80,8 @@ namespace BridaLin
             addingMoreItems = true;
             var con = db.getConnection();
             await db.TryConnect(con);
-            var films = await db.getTenLatestDoblajFilms(con, currentTenIndex++);
-            if (films == null) currentTenIndex--;
+            var films = await db.getLatestDoblajFilms(con, currentPageIndex++);
+            if (films == null) currentPageIndex--;
 
             MainPage.showFilms(films, (StackLayout)MainLayout.Content, this);
 

@@ -11,10 +11,10 @@ namespace BridaLin
     public partial class SearchTabPage : ContentPage
     {
         /// <summary>
-        /// Page number passed to the db calls; 0 is the first ten results, and each
-        /// scroll-triggered load first increments it to fetch the next ten.
+        /// Page number passed to the db calls; 0 is the first page of results, and
+        /// each scroll-triggered load first increments it to fetch the next page.
         /// </summary>
-        int currentTenIndex = 0;
+        int currentPageIndex = 0;
         ParentPages ParentPage;
         public enum ParentPages { Doblaj, Subtitle, Drama }
         bool isDramaParts = false;
@@ -72,9 +72,9 @@ namespace BridaLin
                 return;
             }
 
-            // A new search starts again from the first ten, and the result layout is replaced
+            // A new search starts again from the first page, and the result layout is replaced
             // below rather than appended to.
-            currentTenIndex = 0;
+            currentPageIndex = 0;
             searchText = text;
             App.showLoading("چاوەڕوان بە");
 
@@ -91,17 +91,17 @@ namespace BridaLin
 
             if (ParentPage == ParentPages.Doblaj)
             {
-                var films = await db.getTenSearchingDoblajFilms(con, currentTenIndex, text);
+                var films = await db.searchDoblajFilms(con, currentPageIndex, text);
                 MainPage.showFilms(films, layout, this);
             }
             else if (ParentPage == ParentPages.Subtitle)
             {
-                var films = await db.getTenSearchingSubtitledFilms(con, currentTenIndex, text);
+                var films = await db.searchSubtitledFilms(con, currentPageIndex, text);
                 MainPage.showFilms(films, layout, this);
             }
             else
             {
-                var dramas = await db.getTenSearchingDramas(con, currentTenIndex, text);
+                var dramas = await db.searchDramas(con, currentPageIndex, text);
                 MainPage.showDramas(dramas, layout, this);
             }
             con.Close();
@@ -114,7 +114,7 @@ namespace BridaLin
         async void Search(ulong ID)
         {
 
-            currentTenIndex = 0;
+            currentPageIndex = 0;
             App.showLoading("چاوەڕوان بە");
             var con = db.getConnection();
             await db.TryConnect(con);
@@ -128,7 +128,7 @@ namespace BridaLin
             var layout = new StackLayout();
 
 
-            var dramaParts = await db.getTenDramaParts(con, currentTenIndex, ID);
+            var dramaParts = await db.getDramaParts(con, currentPageIndex, ID);
             MainPage.showDramaParts(dramaParts, layout, this);
             con.Close();
             App.hideLoading();
@@ -150,28 +150,28 @@ namespace BridaLin
 
             if (isDramaParts)
             {
-                DramaPartWidget[] dramaParts = await db.getTenDramaParts(con, ++currentTenIndex, dramaPartsID);
-                if (dramaParts == null) currentTenIndex--;
+                DramaPartWidget[] dramaParts = await db.getDramaParts(con, ++currentPageIndex, dramaPartsID);
+                if (dramaParts == null) currentPageIndex--;
                 MainPage.showDramaParts(dramaParts, (StackLayout)FilmsLayout.Content, this);
             }
             else if (ParentPage == ParentPages.Doblaj)
             {
                 // Uses the text of the last search, so editing the entry without searching again
                 // does not change the query for later pages.
-                FilmWidget[] films = await db.getTenSearchingDoblajFilms(con, ++currentTenIndex, searchText);
-                if (films == null) currentTenIndex--;
+                FilmWidget[] films = await db.searchDoblajFilms(con, ++currentPageIndex, searchText);
+                if (films == null) currentPageIndex--;
                 MainPage.showFilms(films, (StackLayout)FilmsLayout.Content, this);
             }
             else if (ParentPage == ParentPages.Subtitle)
             {
-                FilmWidget[] films = await db.getTenSearchingSubtitledFilms(con, ++currentTenIndex, searchText);
-                if (films == null) currentTenIndex--;
+                FilmWidget[] films = await db.searchSubtitledFilms(con, ++currentPageIndex, searchText);
+                if (films == null) currentPageIndex--;
                 MainPage.showFilms(films, (StackLayout)FilmsLayout.Content, this);
             }
             else
             {
-                DramaWidget[] dramas = await db.getTenSearchingDramas(con, ++currentTenIndex, searchText);
-                if (dramas == null) currentTenIndex--;
+                DramaWidget[] dramas = await db.searchDramas(con, ++currentPageIndex, searchText);
+                if (dramas == null) currentPageIndex--;
                 MainPage.showDramas(dramas, (StackLayout)FilmsLayout.Content, this);
             }
             // Cleared only after the results are added; an exception above leaves it set and stops

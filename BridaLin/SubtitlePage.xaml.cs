@@ -7,7 +7,7 @@ namespace BridaLin
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SubtitlePage : ContentPage
     {
-        int currentTenIndex = 0;
+        int currentPageIndex = 0;
         bool addingMoreItems = false;
         public SubtitlePage()
         {
@@ -48,8 +48,8 @@ namespace BridaLin
             }
             var layout = new StackLayout();
             // The page index is advanced before the query completes, so the next scroll load asks
-            // for the following batch of ten.
-            var films = await db.getTenLatestSubtitledFilms(con, currentTenIndex++);
+            // for the following batch.
+            var films = await db.getLatestSubtitledFilms(con, currentPageIndex++);
             con.Close();
             MainPage.showFilms(films, layout, this);
             App.hideLoading();
@@ -64,8 +64,8 @@ namespace BridaLin
             addingMoreItems = true;
             var con = db.getConnection();
             await db.TryConnect(con);
-            var films = await db.getTenLatestSubtitledFilms(con, currentTenIndex++);
-            if (films == null) currentTenIndex--;
+            var films = await db.getLatestSubtitledFilms(con, currentPageIndex++);
+            if (films == null) currentPageIndex--;
             // Assumes the content is the StackLayout set by the first load; if the offline message
             // is shown, this cast still succeeds but the films are added to that message layout.
             MainPage.showFilms(films, (StackLayout)MainLayout.Content, this);

@@ -7,7 +7,7 @@ namespace BridaLin
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TopTabPage : ContentPage
     {
-        int currentTenIndex = 0;
+        int currentPageIndex = 0;
         bool addingMoreItems = false;
         public TopTabPage()
         {
@@ -44,7 +44,7 @@ namespace BridaLin
                 return;
             }
             var layout = new StackLayout();
-            var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
+            var dramas = await db.getLatestDramas(con, currentPageIndex++);
             con.Close();
             MainPage.showDramas(dramas, layout, this);
             App.hideLoading();
@@ -57,8 +57,8 @@ namespace BridaLin
             addingMoreItems = true;
             var con = db.getConnection();
             await db.TryConnect(con);
-            var dramas = await db.getTenLatestDramas(con, currentTenIndex++);
-            if (dramas == null) currentTenIndex--;
+            var dramas = await db.getLatestDramas(con, currentPageIndex++);
+            if (dramas == null) currentPageIndex--;
             MainPage.showDramas(dramas, (StackLayout)MainLayout.Content, this);
             addingMoreItems = false;
             con.Close();

@@ -42,8 +42,8 @@ namespace BridaLin
         }
 
         /// <summary>
-        /// Page size for every listing. Despite the "Ten" in method names, each page holds 8 rows,
-        /// so page n starts at offset n * 8. For example, tenIndex 2 gives "limit 16, 8".
+        /// Page size for every listing: each page holds 8 rows, so page n starts at offset n * 8. For
+        /// example, pageIndex 2 gives "limit 16, 8".
         /// </summary>
         private static readonly int elementsNum = 8;
         private static readonly string FilmsTable = "Films";
@@ -61,7 +61,7 @@ namespace BridaLin
         private static readonly string DramaCommand = "select " + DramasTable + ".ID, " + DramasTable + ".Name, " + DramasTable + ".ImageLink, " + DramasTable + ".Language, " + DramasTable + ".Date, " + DramasTable + ".Description from " + DramasTable;
         /// <summary>
         /// This string ends right after the closing parenthesis with no trailing space. Anything
-        /// appended must start its own clause keyword, as the "where" in getTenDramaParts does.
+        /// appended must start its own clause keyword, as the "where" in getDramaParts does.
         /// </summary>
         private static readonly string DramaPartsCommand = "SELECT " + DramaPartsTable + ".ID, " + DramaPartsTable + ".Number, " + DramaPartsTable + ".Link, " + DramasTable + ".ImageLink, " + DramasTable + ".Name, " + DramaPartsTable + ".Seen, " + DramaPartsTable + ".Download FROM (`" + DramaPartsTable + "` JOIN `" + DramasTable + "` ON " + DramaPartsTable + ".DramaID = " + DramasTable + ".ID)";
         /// <summary>
@@ -77,12 +77,12 @@ namespace BridaLin
         private static readonly string AddFilmDownloadCommand = "update " + FilmsTable + " set Rate=Rate+1 where ID=";
         private static readonly string AddDramaPartDownloadCommand = "update " + DramaPartsTable + " set Download=Download+1 where ID=";
 
-        public static async Task<FilmWidget[]> getTenLatestDoblajFilms(MySqlConnection con, int tenIndex) {
+        public static async Task<FilmWidget[]> getLatestDoblajFilms(MySqlConnection con, int pageIndex) {
             try {
                 // Newest first, by PublishDate, which is not a selected column. A negative
-                // tenIndex yields a negative offset, which MySQL rejects. The catch then turns
+                // pageIndex yields a negative offset, which MySQL rejects. The catch then turns
                 // that into null.
-                string command = MainCommand + " where " + FilmsTable + ".isDoblaj=1 and " + FilmsTable + ".isDrama=0 " + "order by " + string.Format("{0}.PublishDate desc limit {1}, {2}", FilmsTable, tenIndex * elementsNum, elementsNum);
+                string command = MainCommand + " where " + FilmsTable + ".isDoblaj=1 and " + FilmsTable + ".isDrama=0 " + "order by " + string.Format("{0}.PublishDate desc limit {1}, {2}", FilmsTable, pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
@@ -94,9 +94,9 @@ namespace BridaLin
                 return null;
             }
         }
-        public static async Task<FilmWidget[]> getTenLatestSubtitledFilms(MySqlConnection con, int tenIndex) {
+        public static async Task<FilmWidget[]> getLatestSubtitledFilms(MySqlConnection con, int pageIndex) {
             try {
-                string command = MainCommand + " where " + FilmsTable + ".isDoblaj=0 and " + FilmsTable + ".isDrama=0 " + "order by " + string.Format("{0}.PublishDate desc limit {1}, {2}", FilmsTable, tenIndex * elementsNum, elementsNum);
+                string command = MainCommand + " where " + FilmsTable + ".isDoblaj=0 and " + FilmsTable + ".isDrama=0 " + "order by " + string.Format("{0}.PublishDate desc limit {1}, {2}", FilmsTable, pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
@@ -108,9 +108,9 @@ namespace BridaLin
                 return null;
             }
         }
-        public static async Task<DramaWidget[]> getTenLatestDramas(MySqlConnection con, int tenIndex) {
+        public static async Task<DramaWidget[]> getLatestDramas(MySqlConnection con, int pageIndex) {
             try {
-                string command = DramaCommand + " order by " + DramasTable + ".PublishDate desc " + string.Format("limit {0}, {1}", tenIndex * elementsNum, elementsNum);
+                string command = DramaCommand + " order by " + DramasTable + ".PublishDate desc " + string.Format("limit {0}, {1}", pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
@@ -126,11 +126,11 @@ namespace BridaLin
         /// Parts of one drama, paged by 8. There is no order by, so the row order and page
         /// boundaries depend on the server.
         /// </summary>
-        public static async Task<DramaPartWidget[]> getTenDramaParts(MySqlConnection con, int tenIndex, ulong dramaID) {
+        public static async Task<DramaPartWidget[]> getDramaParts(MySqlConnection con, int pageIndex, ulong dramaID) {
             try {
                 // DramaPartsCommand has no trailing space, so "where" is joined straight after its
                 // closing parenthesis.
-                string command = DramaPartsCommand + string.Format("where {0}.DramaID={1} ", DramaPartsTable, dramaID) + string.Format("limit {0}, {1}", tenIndex * elementsNum, elementsNum);
+                string command = DramaPartsCommand + string.Format("where {0}.DramaID={1} ", DramaPartsTable, dramaID) + string.Format("limit {0}, {1}", pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
@@ -143,12 +143,12 @@ namespace BridaLin
             }
         }
 
-        public static async Task<FilmWidget[]> getTenSearchingDoblajFilms(MySqlConnection con, int tenIndex, string search) {
+        public static async Task<FilmWidget[]> searchDoblajFilms(MySqlConnection con, int pageIndex, string search) {
             try {
                 // Case-insensitive substring match on the name. Results are ordered by match
                 // position, so titles containing the term earlier come first. The term is bound as
                 // a parameter, and only the page numbers are formatted into the text.
-                string command = MainCommand + " where instr(lower(" + FilmsTable + ".Name), lower(@search)) != 0 and " + FilmsTable + ".isDoblaj=1 and " + FilmsTable + ".isDrama=0 " + "order by instr(lower(" + FilmsTable + ".Name), lower(@search)) " + string.Format("limit {0}, {1}", tenIndex * elementsNum, elementsNum);
+                string command = MainCommand + " where instr(lower(" + FilmsTable + ".Name), lower(@search)) != 0 and " + FilmsTable + ".isDoblaj=1 and " + FilmsTable + ".isDrama=0 " + "order by instr(lower(" + FilmsTable + ".Name), lower(@search)) " + string.Format("limit {0}, {1}", pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 // A null search becomes empty. instr with an empty needle returns 1, so every
                 // dubbed film matches.
@@ -163,9 +163,9 @@ namespace BridaLin
                 return null;
             }
         }
-        public static async Task<FilmWidget[]> getTenSearchingSubtitledFilms(MySqlConnection con, int tenIndex, string search) {
+        public static async Task<FilmWidget[]> searchSubtitledFilms(MySqlConnection con, int pageIndex, string search) {
             try {
-                string command = MainCommand + " where instr(lower(" + FilmsTable + ".Name), lower(@search)) != 0 and " + FilmsTable + ".isDoblaj=0 and " + FilmsTable + ".isDrama=0 " + "order by instr(lower(" + FilmsTable + ".Name), lower(@search)) " + string.Format("limit {0}, {1}", tenIndex * elementsNum, elementsNum);
+                string command = MainCommand + " where instr(lower(" + FilmsTable + ".Name), lower(@search)) != 0 and " + FilmsTable + ".isDoblaj=0 and " + FilmsTable + ".isDrama=0 " + "order by instr(lower(" + FilmsTable + ".Name), lower(@search)) " + string.Format("limit {0}, {1}", pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 res.Parameters.AddWithValue("@search", search ?? "");
                 DataTable table = new DataTable();
@@ -178,9 +178,9 @@ namespace BridaLin
                 return null;
             }
         }
-        public static async Task<DramaWidget[]> getTenSearchingDramas(MySqlConnection con, int tenIndex, string search) {
+        public static async Task<DramaWidget[]> searchDramas(MySqlConnection con, int pageIndex, string search) {
             try {
-                string command = DramaCommand + " where instr(lower(" + DramasTable + ".Name), lower(@search)) != 0 " + "order by instr(lower(" + DramasTable + ".Name), lower(@search)) " + string.Format("limit {0}, {1}", tenIndex * elementsNum, elementsNum);
+                string command = DramaCommand + " where instr(lower(" + DramasTable + ".Name), lower(@search)) != 0 " + "order by instr(lower(" + DramasTable + ".Name), lower(@search)) " + string.Format("limit {0}, {1}", pageIndex * elementsNum, elementsNum);
                 MySqlCommand res = new MySqlCommand(command, con);
                 res.Parameters.AddWithValue("@search", search ?? "");
                 DataTable table = new DataTable();
