@@ -17,22 +17,22 @@ namespace BridaLin
         public int seen;
         public int downloads;
 
-        public DramaPartWidget(DataRow filmsQuery)
+        public DramaPartWidget(DataRow dramaPartsQuery)
         {
             InitializeComponent();
 
-            var s = filmsQuery.ItemArray;
+            var columns = dramaPartsQuery.ItemArray;
             // Unboxing needs exact column types and order: 0 ulong, 1 short, 2 to 4 string, 5 and
             // 6 int. Any other type throws InvalidCastException.
-            ID = (ulong)s[0];
-            number = (short)s[1];
-            dramaPartLink = (string)s[2];
-            imageLink = (string)s[3];
-            dramaName = (string)s[4];
-            seen = (int)s[5];
-            downloads = (int)s[6];
+            ID = (ulong)columns[0];
+            number = (short)columns[1];
+            dramaPartLink = (string)columns[2];
+            imageLink = (string)columns[3];
+            dramaName = (string)columns[4];
+            seen = (int)columns[5];
+            downloads = (int)columns[6];
            
-            fill_UI_With_Datas();
+            fillUIWithData();
         }
 
         public static DramaPartWidget[] getDramaPartWidgets(DataTable table)
@@ -47,14 +47,14 @@ namespace BridaLin
             return widgets;
         }
 
-        private void fill_UI_With_Datas()
+        private void fillUIWithData()
         {
-            dramaPartNumber.Text = dramaPartNumberLabel.Text = $"هەڵقەی {number}";
+            cardNumberLabel.Text = dramaPartNumberLabel.Text = $"هەڵقەی {number}";
             dramaNameLabel.Text = dramaName;
             // Names over 22 characters keep their first 19 plus "...", so a 30-character name
             // shows as 22 characters.
             if (dramaName.Length > 22) dramaNameLabel.Text = $"{dramaName.Substring(0, 19)}...";
-            imageWidget.Source = imageWidget_1.Source = imageLink;
+            imageWidget.Source = cardImageButton.Source = imageLink;
             DownloadLabel.Text = downloads.ToString();
             SeenLabel.Text = seen.ToString();
         }
@@ -65,7 +65,7 @@ namespace BridaLin
         /// </summary>
         public void Clicked(Page pageContext)
         {
-            imageWidget_1.Clicked += (s, e) => {
+            cardImageButton.Clicked += (s, e) => {
 
                 pageContext.Navigation.PushModalAsync(new FilmPopupPage(this));
             };

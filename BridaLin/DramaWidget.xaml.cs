@@ -29,9 +29,9 @@ namespace BridaLin
             date           = (DateTime)elements[4];
             description    = (string)elements[5];
 
-            fill_Drama_UI_With_Datas();
+            fillUIWithData();
         }
-        private void fill_Drama_UI_With_Datas ()
+        private void fillUIWithData()
         {
             dramaNameLabel.Text  = dramaName;
             imageWidget.Source   = imageLink;

@@ -28,7 +28,7 @@ namespace BridaLin
 
             // Get film's datas
             object[] datas = filmsQuery.ItemArray;
-            // Columns are read by position, so the query must return these 17 columns in this
+            // Columns are read by position, so the query must return these 17 datas in this
             // order and with these exact types.
             ID = (ulong)datas[0];
             filmLink = (string)datas[1];
@@ -41,7 +41,7 @@ namespace BridaLin
             size = (float)datas[8];
             isDoblaj = (bool)datas[9];
 
-            // Only columns 10 and 11 accept NULL, which is read as false; a NULL in any other
+            // Only datas 10 and 11 accept NULL, which is read as false; a NULL in any other
             // column makes its cast throw.
             if (datas[10] == DBNull.Value)
                 isDrama = false;
@@ -57,7 +57,7 @@ namespace BridaLin
             seen = (int)datas[15];
             description = (string)datas[16];
 
-            fill_UI_With_Datas();
+            fillUIWithData();
         }
         public static FilmWidget[] getFilmWidgets(DataTable table)
         {
@@ -69,16 +69,16 @@ namespace BridaLin
             }
             return tab;
         }
-        void fill_UI_With_Datas()
+        void fillUIWithData()
         {
-            filmNameLabel.Text = filmNameLabel_1.Text = filmName;
+            filmNameLabel.Text = cardNameLabel.Text = filmName;
 
             // Names over 22 characters are cut to 19 plus "...", so the small card label never
             // exceeds 22 characters; the popup label keeps the full name.
             if(filmName.Length > 22)
-                filmNameLabel_1.Text = filmName.Substring(0, 19) + "...";
+                cardNameLabel.Text = filmName.Substring(0, 19) + "...";
 
-            imageWidget.Source = imageWidget_1.Source = imageLink;
+            imageWidget.Source = cardImageButton.Source = imageLink;
 
             CategoryLabel.Text = category;
             TimeLabel.Text = time.ToString();
@@ -97,7 +97,7 @@ namespace BridaLin
         /// </summary>
         public void Clicked(Page pageContext)
         {
-            imageWidget_1.Clicked += (s, e) => {
+            cardImageButton.Clicked += (s, e) => {
                 pageContext.Navigation.PushModalAsync(new FilmPopupPage(this));
             };
             playButton.Clicked += (s, e) => {
