@@ -201,7 +201,6 @@ namespace BridaLin
                  */
 
                 // prevents using this function with the same item twice
-                var layout = getLayout();
                 // While another film is downloading, the new one is only queued: no record is
                 // saved and no download starts until it is promoted.
                 if (downloadingWidget() is not null)
@@ -251,7 +250,6 @@ namespace BridaLin
                 mainLayout.Content = new StackLayout();
             }
 
-            var layout = getLayout();
             if (downloadingWidget() is not null)
             {
                 // There are downloads running, so you need to append this at the end of the downloads to be downloaded at the end of chain
@@ -321,7 +319,7 @@ namespace BridaLin
                                DownloadFilm(inQueueWidgets()[0]);
                             break;
                         case DownloadFileStatus.FAILED:
-                            Debug.Write(((IDownloadFile)s).StatusDetails);
+                            Debug.Write(file.StatusDetails);
                             popPreferences();
                             deleteWidget(dWidget);
 

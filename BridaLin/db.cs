@@ -20,8 +20,7 @@ namespace BridaLin
             try {
                 // Constructing the connection does not open it. TryConnect opens it, and network
                 // errors surface there, not here.
-                MySqlConnection con = new MySqlConnection(Environment.GetEnvironmentVariable("BRIDALIN_DB") ?? "Server=db.example;Port=3306;Database=films_db;Uid=app_user;Pwd=<password>;Connection Timeout=100;CharSet=utf8");
-                return con;
+                return new MySqlConnection(Environment.GetEnvironmentVariable("BRIDALIN_DB") ?? "Server=db.example;Port=3306;Database=films_db;Uid=app_user;Pwd=<password>;Connection Timeout=100;CharSet=utf8");
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -86,8 +85,7 @@ namespace BridaLin
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = FilmWidget.getFilmWidgets(table);
-                return result;
+                return FilmWidget.getFilmWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -100,8 +98,7 @@ namespace BridaLin
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = FilmWidget.getFilmWidgets(table);
-                return result;
+                return FilmWidget.getFilmWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -114,8 +111,7 @@ namespace BridaLin
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = DramaWidget.getDramaWidgets(table);
-                return result;
+                return DramaWidget.getDramaWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -134,8 +130,7 @@ namespace BridaLin
                 MySqlCommand res = new MySqlCommand(command, con);
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = DramaPartWidget.getDramaPartWidgets(table);
-                return result;
+                return DramaPartWidget.getDramaPartWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -155,8 +150,7 @@ namespace BridaLin
                 res.Parameters.AddWithValue("@search", search ?? "");
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = FilmWidget.getFilmWidgets(table);
-                return result;
+                return FilmWidget.getFilmWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -170,8 +164,7 @@ namespace BridaLin
                 res.Parameters.AddWithValue("@search", search ?? "");
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = FilmWidget.getFilmWidgets(table);
-                return result;
+                return FilmWidget.getFilmWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
@@ -185,8 +178,7 @@ namespace BridaLin
                 res.Parameters.AddWithValue("@search", search ?? "");
                 DataTable table = new DataTable();
                 await Task.Run(() => new MySqlDataAdapter(res).Fill(table));
-                var result = DramaWidget.getDramaWidgets(table);
-                return result;
+                return DramaWidget.getDramaWidgets(table);
             }
             catch (Exception ex) {
                 _Err(ex);
