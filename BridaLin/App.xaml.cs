@@ -41,7 +41,7 @@ namespace BridaLin
             }
             else if (result != PermissionStatus.Unknown)
             {
-                Debug.Write("[Error] : Permission diclained.");
+                Debug.Write("[Error] : Permission declined.");
             }
         }
 

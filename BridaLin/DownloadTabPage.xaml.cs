@@ -77,7 +77,7 @@ namespace BridaLin
         /// Running counter passed to each new DownloadWidget; it only increases, so no two widgets
         /// on this page get the same number.
         /// </summary>
-        int WEnumerate = 0;
+        int widgetCounter = 0;
 
         public DownloadTabPage()
         {
@@ -118,7 +118,7 @@ namespace BridaLin
                 if (!File.Exists(urlToInternalPath(files[0])))
                     continue;
 
-                var widget = new DownloadWidget(DownloadWidget.Types.Downloaded, WEnumerate++, str);
+                var widget = new DownloadWidget(DownloadWidget.Types.Downloaded, widgetCounter++, str);
                 widget.playButton.Clicked += (s, e) => openFile(widget.filmLink);
                 widget.deleteButton.Clicked += (s, e) =>
                 {
@@ -205,7 +205,7 @@ namespace BridaLin
                 // saved and no download starts until it is promoted.
                 if (downloadingWidget() is not null)
                 {
-                    var widget = new DownloadWidget(DownloadWidget.Types.InQueue, WEnumerate++, vals);
+                    var widget = new DownloadWidget(DownloadWidget.Types.InQueue, widgetCounter++, vals);
                     // vals[3] is optional as a number; dramaPartNumber stays unset when it does
                     // not parse.
                     if (int.TryParse(vals[3], out int index))
@@ -218,7 +218,7 @@ namespace BridaLin
                 }
                 else
                 {
-                    var widget = new DownloadWidget(DownloadWidget.Types.Downloading, WEnumerate++, vals);
+                    var widget = new DownloadWidget(DownloadWidget.Types.Downloading, widgetCounter++, vals);
                     if (int.TryParse(vals[3], out int index))
                         widget.dramaPartNumber = index;
 

@@ -67,8 +67,8 @@ namespace BridaLin
                 VideoPlayerWidget_Failed(null, null);
             else
             {
-                // The subscriptions are never removed in the code shown, so they stay registered
-                // with this page as subscriber.
+                // The subscriptions are never removed, so they stay registered with this
+                // page as subscriber.
                 MessagingCenter.Subscribe<App>(this, "Slept", (App sender) => videoPosition = (int)videoPlayerWidget.CurrentTime.TotalSeconds);
                 MessagingCenter.Subscribe<App>(this, "Awake", (App sender) => seekVideo = true);
                 App.showLoading("");

@@ -42,7 +42,7 @@ namespace BridaLin.Tests
             CrossConnectivity.Current.IsConnected = false;
             CrossPermissions.Current.Answer = PermissionStatus.Denied;
             Start();
-            WaitFor(() => Log.ToString().Contains("[Error] : Permission diclained."));
+            WaitFor(() => Log.ToString().Contains("[Error] : Permission declined."));
             Assert.False(Host.Host.Current.Closed);
             Assert.DoesNotContain(Shown(), s => s.StartsWith("[alert]"));
         }
